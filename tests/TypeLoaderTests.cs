@@ -24,14 +24,12 @@ namespace Melmelix.RuntimeTypeLoader.Tests
             Assert.NotSame(loader.CreateInstance("Square"), loader.CreateInstance("Square"));
             Assert.Equal(new[] { "circle", "square" }, loader.CreateAll().Select(s => s.Name).OrderBy(n => n));
 
-            // BaseDirectory and a given path are searched with the loaded assemblies left out.
+            // BaseDirectory is searched with the loaded assemblies left out; a given path is
+            // covered by SearchOptionsChooseWhereToLook.
             var fromBaseDirectory = new TypeLoader<IShape, string> { SearchLoadedAssemblies = false };
             fromBaseDirectory.Load(t => t.Name);
-            var fromPath = new TypeLoader<IShape, string> { SearchLoadedAssemblies = false };
-            fromPath.Load(typeof(Circle).Assembly.Location, t => t.Name);
 
             Assert.Equal(new[] { "Circle", "Square" }, Keys(fromBaseDirectory));
-            Assert.Equal(new[] { "Circle", "Square" }, Keys(fromPath));
         }
 
         [Fact]
@@ -97,16 +95,13 @@ namespace Melmelix.RuntimeTypeLoader.Tests
         [Fact]
         public void OnlyConcreteUnignoredImplementationsAreFound()
         {
-            // IShape: Circle through an abstract base, Square directly; ShapeBase is abstract,
-            // HiddenShape is ignored and NotAShape implements nothing.
-            var byInterface = new TypeLoader<IShape, string>();
-            byInterface.Load(t => t.Name);
+            // By interface, TypeLoaderStoresOneTypeAKeyAndCreatesInstances finds Circle and Square
+            // only: ShapeBase is abstract, HiddenShape ignored and NotAShape implements nothing.
             var byBaseClass = new TypeLoader<ShapeBase, string>();
             byBaseClass.Load(t => t.Name);
             var byConcreteClass = new TypeLoader<Square, string>();
             byConcreteClass.Load(t => t.Name);
 
-            Assert.Equal(new[] { "Circle", "Square" }, Keys(byInterface));
             Assert.Equal(new[] { "Circle" }, Keys(byBaseClass));
             Assert.Equal(new[] { "Square" }, Keys(byConcreteClass));
         }
