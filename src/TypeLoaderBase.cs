@@ -224,7 +224,7 @@ namespace Melmelix.RuntimeTypeLoader
             try {
                 // Select all types that inherit the generic type <TBinding>.
                 return assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract
-                                                                && (t.GetInterface(typeof(TBinding).Name) != null 
+                                                                && (t.GetInterfaces().Contains(typeof(TBinding))
                                                                     || t.IsSubclassOf(typeof(TBinding))
                                                                     || t == typeof(TBinding))
                                                                 && t.GetCustomAttributes(typeof(IgnoreTypeAttribute), false).Length == 0);

@@ -101,9 +101,13 @@ namespace Melmelix.RuntimeTypeLoader.Tests
             byBaseClass.Load(t => t.Name);
             var byConcreteClass = new TypeLoader<Square, string>();
             byConcreteClass.Load(t => t.Name);
+            // Another instance of a generic interface shares its simple name, but is no match.
+            var byGenericInterface = new TypeLoader<IHandler<string>, string>();
+            byGenericInterface.Load(t => t.Name);
 
             Assert.Equal(new[] { "Circle" }, Keys(byBaseClass));
             Assert.Equal(new[] { "Square" }, Keys(byConcreteClass));
+            Assert.Equal(new[] { "StringHandler" }, Keys(byGenericInterface));
         }
 
         [Fact]
@@ -239,6 +243,18 @@ namespace Melmelix.RuntimeTypeLoader.Tests
         {
             throw new InvalidOperationException("constructor failed");
         }
+    }
+
+    public interface IHandler<T>
+    {
+    }
+
+    public class IntHandler : IHandler<int>
+    {
+    }
+
+    public class StringHandler : IHandler<string>, IHandler<int>
+    {
     }
 
     #endregion
